@@ -98,8 +98,10 @@ namespace MelmeNo {
         private static Freezable Decode(string file) {
             try {
                 using (MemoryStream stream = new MemoryStream(File.ReadAllBytes(file))) {
-                    BitmapFrame frame = BitmapDecoder.Create(stream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad)
-                        .Frames.OrderByDescending(candidate => candidate.PixelWidth).First();
+                    // A loop, not a lambda: a BitmapFrame delegate field would keep Cached from loading under Mono.
+                    BitmapFrame frame = null;
+                    foreach (BitmapFrame candidate in BitmapDecoder.Create(stream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad).Frames)
+                        if (frame == null || candidate.PixelWidth > frame.PixelWidth) frame = candidate;
                     frame.Freeze();
                     return frame;
                 }
