@@ -1,7 +1,8 @@
 /*
  * Sorts desktop programs into the library's default app groups by the words in their names: the
- * item's own file name, the original name it was imported under, and for a shortcut the file name
- * of its target. The first group whose words match wins; anything unmatched is 其他应用. It also
+ * original name it was imported under (else the item's own file name), and for a shortcut the file
+ * name of its target. The first group whose words match wins; "qq" alone means 聊天沟通 (QQ音乐 is
+ * music), and anything unmatched is 其他应用. It also
  * recognises the system browser's desktop shortcut, which a tidy leaves on the desktop.
  */
 using System;
@@ -19,7 +20,7 @@ namespace MelmeNo {
         /// Words for each group except the last, in the order of Groups; matching ignores case.
         /// </summary>
         private static readonly string[][] words = {
-            new[] { "微信", "wechat", "weixin", "wxwork", "qq", "钉钉", "dingtalk", "飞书", "feishu", "lark",
+            new[] { "微信", "wechat", "weixin", "wxwork", "钉钉", "dingtalk", "飞书", "feishu", "lark",
                 "teams", "skype", "telegram", "discord", "slack", "zoom", "会议", "wemeet", "whatsapp" },
             new[] { "浏览器", "browser", "chrome", "msedge", "firefox", "opera", "brave", "迅雷", "thunder",
                 "网盘", "netdisk", "onedrive", "dropbox", "vpn", "clash", "ftp", "putty", "xshell", "下载", "download" },
@@ -34,15 +35,15 @@ namespace MelmeNo {
         };
 
         /// <summary>
-        /// The group for an app at path; sourceName is the name it had before it was stored, when
-        /// that differs from the stored file's name.
+        /// The group for an app at path; sourceName is the name it had before it was stored, and when
+        /// given it is matched instead of the stored file's name.
         /// </summary>
         internal static string Classify(string path, string sourceName = null) {
-            string names = (Path.GetFileNameWithoutExtension(path) + "\n" + Path.GetFileNameWithoutExtension(sourceName ?? "")
+            string names = (Path.GetFileNameWithoutExtension(sourceName ?? path)
                 + "\n" + Path.GetFileNameWithoutExtension(LinkTarget(path) ?? "")).ToLowerInvariant();
             for (int i = 0; i < words.Length; i++)
                 if (words[i].Any(word => names.Contains(word))) return Groups[i];
-            return Groups[Groups.Length - 1];
+            return names.Contains("qq") ? Groups[0] : Groups[Groups.Length - 1];
         }
 
         /// <summary>
