@@ -84,9 +84,10 @@ namespace MelmeNo {
                         copy = Path.Combine(iconDirectory, "link-" + BitConverter.ToString(sha.ComputeHash(
                             Encoding.UTF8.GetBytes((source ?? path).ToUpperInvariant()))).Replace("-", "") + extension);
                     if (!location.Equals(copy, StringComparison.OrdinalIgnoreCase)) {
-                        if (!File.Exists(location)) return File.Exists(copy) ? copy : null;
-                        Directory.CreateDirectory(iconDirectory);
-                        File.Copy(location, copy, true);
+                        if (File.Exists(location)) {
+                            Directory.CreateDirectory(iconDirectory);
+                            File.Copy(location, copy, true);
+                        } else if (!File.Exists(copy)) return null;
                     }
                     if (!keepLink && !location.Equals(copy, StringComparison.OrdinalIgnoreCase)) {
                         link.SetIconLocation(copy, index);
@@ -123,7 +124,14 @@ namespace MelmeNo {
                 Owner = owner, Function = FoDelete, From = string.Join("\0", paths) + "\0\0",
                 Flags = AllowUndo | NoConfirmMkdir
             };
-            int result = SHFileOperation(ref operation);
+            int result;
+            if (IntPtr.Size == 4) {
+                PackedFileOperation packed = new PackedFileOperation {
+                    Owner = operation.Owner, Function = operation.Function, From = operation.From, Flags = operation.Flags
+                };
+                result = SHFileOperation(ref packed);
+                operation.Aborted = packed.Aborted;
+            } else result = SHFileOperation(ref operation);
             if (result == ErrorCancelled || operation.Aborted) return false;
             if (result != 0) throw new Win32Exception(result);
             return true;
@@ -200,8 +208,25 @@ namespace MelmeNo {
             public string ProgressTitle;
         }
 
+        /// <summary>
+        /// FileOperation as a 32-bit process lays it out: shellapi.h packs it to 1 byte there.
+        /// </summary>
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode, Pack = 1)]
+        private struct PackedFileOperation {
+            public IntPtr Owner;
+            public uint Function;
+            public string From;
+            public string To;
+            public ushort Flags;
+            [MarshalAs(UnmanagedType.Bool)] public bool Aborted;
+            public IntPtr NameMappings;
+            public string ProgressTitle;
+        }
+
         [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
         private static extern int SHFileOperation(ref FileOperation operation);
+        [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
+        private static extern int SHFileOperation(ref PackedFileOperation operation);
         [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
         private static extern void SHChangeNotify(int eventId, int flags, string item1, string item2);
         [DllImport("shell32.dll")]
