@@ -779,8 +779,13 @@ namespace MelmeNo {
    category=FindCategory(category);
    if(category==null) return;
    if(categories.Count==1) throw new InvalidOperationException("至少要保留一个分组。");
+   // A file kind's group is fixed, because FileGroup needs its role.
+   if(FileKindOfGroup(category)!=null) throw new InvalidOperationException("文件类型分组不能移除。");
    var updatedCategories=categories.Where(item=>item!=category).ToList();
-   SaveCategoryChanges(updatedCategories,category,updatedCategories[0]);
+   // Entries move to the first group left on the same page, so each still fits its kind.
+   string replacement=updatedCategories.FirstOrDefault(item=>CategoryPage(item)==CategoryPage(category));
+   if(replacement==null) throw new InvalidOperationException("每页至少要保留一个分组。");
+   SaveCategoryChanges(updatedCategories,category,replacement);
   }
 
   /// <summary>
@@ -1179,7 +1184,10 @@ namespace MelmeNo {
     bool changed;
     var imported=Import(source,category,out changed);
     // A forced group must still accept the item's kind, or MoveToCategory throws.
-    if(imported.Category!=category) MoveToCategory(new[]{imported},category);
+    if(imported.Category!=category) {
+     MoveToCategory(new[]{imported},category);
+     imported=entries.First(e=>e.Id==imported.Id);
+    }
     ArchiveDesktopSource(source,imported);
     return imported;
    }
