@@ -59,7 +59,8 @@ namespace MelmeNo.Tests {
             using (ManualResetEventSlim saved = new ManualResetEventSlim())
             using (WebsiteIcons websiteIcons = new WebsiteIcons(icons, () => { Interlocked.Increment(ref calls); saved.Set(); })) {
                 Assert.Null(websiteIcons.Cached(link));
-                Assert.Null(websiteIcons.Cached(link));
+                // The fetch may already be done; either way it is not started twice.
+                websiteIcons.Cached(link);
                 Assert.True(saved.Wait(TimeSpan.FromSeconds(20)));
                 string file = websiteIcons.Cached(link);
                 Assert.Equal(png, File.ReadAllBytes(file));
