@@ -70,21 +70,21 @@ namespace MelmeNo {
             try {
                 // With redirects off, responses come only from Origin and a 3xx fails the status
                 // check. One two-minute token bounds both requests and all body reads.
-                using (HttpClientHandler h = new HttpClientHandler {
+                using (HttpClientHandler handler = new HttpClientHandler {
                             AllowAutoRedirect = false, UseCookies = false,
                             SslProtocols = SslProtocols.Tls12 })
-                using (HttpClient c = new HttpClient(h) {
+                using (HttpClient client = new HttpClient(handler) {
                             BaseAddress = new Uri(Origin), MaxResponseContentBufferSize = 16384 })
-                using (CancellationTokenSource l = new CancellationTokenSource(TimeSpan.FromMinutes(2)))
-                using (Stream k = typeof(Program).Assembly.GetManifestResourceStream(Resource))
+                using (CancellationTokenSource timeout = new CancellationTokenSource(TimeSpan.FromMinutes(2)))
+                using (Stream keyResource = typeof(Program).Assembly.GetManifestResourceStream(Resource))
                 using (RSA rsa = RSA.Create()) {
-                    if (k == null) return null;
+                    if (keyResource == null) return null;
                     // Public key used only for detached signatures.
-                    using (StreamReader reader = new StreamReader(k))
+                    using (StreamReader reader = new StreamReader(keyResource))
                         rsa.FromXmlString(reader.ReadToEnd());
                     XElement release;
-                    using (HttpResponseMessage http = await c.GetAsync(
-                                   "update.xml", l.Token).ConfigureAwait(false)) {
+                    using (HttpResponseMessage http = await client.GetAsync(
+                                   "update.xml", timeout.Token).ConfigureAwait(false)) {
                         http.EnsureSuccessStatusCode();
                         // DTDs are rejected, no external resolver is used, and documents over
                         // 16384 characters throw XmlException.
@@ -107,8 +107,8 @@ namespace MelmeNo {
                     // A random name with CreateNew makes an existing file raise IOException
                     // instead of being overwritten.
                     path = Path.Combine(dir, Guid.NewGuid().ToString("N") + ".tmp");
-                    using (HttpResponseMessage http = await c.GetAsync("MelmeNo.exe",
-                                   HttpCompletionOption.ResponseHeadersRead, l.Token).ConfigureAwait(false)) {
+                    using (HttpResponseMessage http = await client.GetAsync("MelmeNo.exe",
+                                   HttpCompletionOption.ResponseHeadersRead, timeout.Token).ConfigureAwait(false)) {
                         using (FileStream file = new FileStream(path, FileMode.CreateNew,
                                        FileAccess.ReadWrite, FileShare.None))
                         using (SHA256 sha = SHA256.Create()) {
@@ -117,7 +117,7 @@ namespace MelmeNo {
                             http.EnsureSuccessStatusCode();
                             using (Stream body = await http.Content.ReadAsStreamAsync().ConfigureAwait(false)) {
                                 byte[] buffer = new byte[65536]; int n;
-                                while ((n = await body.ReadAsync(buffer, 0, buffer.Length, l.Token).ConfigureAwait(false)) > 0) {
+                                while ((n = await body.ReadAsync(buffer, 0, buffer.Length, timeout.Token).ConfigureAwait(false)) > 0) {
                                     // Stops once the bytes would pass the signed size, so an
                                     // oversized body is never fully written.
                                     if (file.Length + n > size) return null;
