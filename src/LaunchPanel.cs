@@ -213,7 +213,7 @@ namespace MelmeNo
             public bool IsFileGroup { get { return FileKind != null; } }
             public string Title { get { return FileKind ?? Name; } }
             public string HeaderHint { get { return IsFileGroup ? "单击展开或收起，拖到桌面可取出整组文件" : "单击展开或收起，上下拖动可调整分组顺序，拖到桌面可取出整组文件"; } }
-            public string EmptyHint { get { return FileKind == "项目归档" ? "把项目文件夹拖进来或右键添加" : "把桌面的文件拖进来或右键添加"; } }
+            public string EmptyHint { get { return FileKind == FileKinds.Projects ? "把项目文件夹拖进来或右键添加" : "把桌面的文件拖进来或右键添加"; } }
             public List<Tile> Tiles { get; private set; }
             public int Count { get { return Tiles.Count; } }
             /// <summary>

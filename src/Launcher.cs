@@ -614,7 +614,7 @@ internal sealed class Launcher : IDisposable
             WindowInteropHelper interop = new(window);
             // The WinForms dialog needs a Win32 owner, built here from the WPF window's handle.
             if (dialog.ShowDialog(NativeWindow.FromHandle(interop.Handle)) == DialogResult.OK)
-                ImportFiles(new[] { dialog.SelectedPath }, library.FileGroup("项目归档"));
+                ImportFiles(new[] { dialog.SelectedPath }, library.FileGroup(FileKinds.Projects));
         }
         finally { if (mouseGesture != null) mouseGesture.Paused = false; }
     }
@@ -935,7 +935,7 @@ internal sealed class Launcher : IDisposable
     {
         // Photos in a group of several open in the panel's own viewer, unless
         // ImageGlass can follow the group's ascending name order.
-        if (entry.Category == library.FileGroup("图片素材"))
+        if (entry.Category == library.FileGroup(FileKinds.Images))
         {
             // Several photos with automatic ascending name sort and the associated viewer try
             // PreparePhotoAlbum first; if it returns false or throws an IO or access error, the
@@ -1122,7 +1122,7 @@ internal sealed class Launcher : IDisposable
             // FileDragData marks the data with the value 2; a copy replaces it with 1, while cut
             // keeps the value 2.
             if (!cut) data.SetData("Preferred DropEffect",
-                new MemoryStream(BitConverter.GetBytes(1)));
+                new MemoryStream(BitConverter.GetBytes((int)DragDropEffects.Copy)));
             // Passing true asks the clipboard to keep the data after the program exits.
             Clipboard.SetDataObject(data, true);
         }
@@ -1242,7 +1242,7 @@ internal sealed class Launcher : IDisposable
         ShellTransfer.AddShellIds(data, materialized);
         // The value 2 is the default effect for dragged and cut data; CopySelection overrides it
         // for copies.
-        data.SetData("Preferred DropEffect", new MemoryStream(BitConverter.GetBytes(2)));
+        data.SetData("Preferred DropEffect", new MemoryStream(BitConverter.GetBytes((int)DragDropEffects.Move)));
         return data;
     }
 
@@ -1276,7 +1276,7 @@ internal sealed class Launcher : IDisposable
             // DropEffect 2, the source file is deleted here.
             if (paths.Length == 1 && moved == DragDropEffects.Move && File.Exists(paths[0]) &&
                 data.GetData("Performed DropEffect", false) is MemoryStream effect &&
-                effect.Length >= 4 && BitConverter.ToInt32(effect.ToArray(), 0) == 2)
+                effect.Length >= 4 && BitConverter.ToInt32(effect.ToArray(), 0) == (int)DragDropEffects.Move)
                 File.Delete(paths[0]);
             // The desktop is refreshed when anything was dropped or a dragged path no longer
             // passes Supports.

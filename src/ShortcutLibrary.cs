@@ -533,7 +533,7 @@ namespace MelmeNo {
   /// Pictures that still exist, in the picture group's display order.
   /// </summary>
   internal List<ShortcutEntry> OrderedPictures() {
-   string group=FileGroup("图片素材");
+   string group=FileGroup(FileKinds.Images);
    return ViewFor(group).Arrange(
     VisibleEntries().Where(e=>e.Category==group),LaunchPath).ToList();
   }
@@ -594,7 +594,7 @@ namespace MelmeNo {
    if(string.IsNullOrEmpty(name)) name=source.Substring(0,1)+"盘";
    // 251 characters plus ".lnk" stays within the 255-character file name limit.
    string fileName=copyLink?Path.GetFileName(source):(name.Length<=251?name:name.Substring(0,251))+".lnk";
-   var entry=new ShortcutEntry(Guid.NewGuid(),previous==null?name:previous.Name,source,"@reference",
+   var entry=new ShortcutEntry(Guid.NewGuid(),previous==null?name:previous.Name,source,ShortcutEntry.ReferenceMarker,
     FindCategory(category) ?? categories[0],fileName);
    StoreFile(entry,source,!copyLink,previous);
    if(previous!=null) DeleteCopy(previous);
@@ -825,7 +825,7 @@ namespace MelmeNo {
 
   [MethodImpl(MethodImplOptions.Synchronized)]
   internal string PageGroup(string page) {
-   if(page=="文件") return FileGroup("资料文件");
+   if(page=="文件") return FileGroup(FileKinds.Documents);
    string existing=categories.FirstOrDefault(c=>CategoryPage(c)==page);
    if(existing!=null) return existing;
    string[] importing=page=="网址"?new[]{"工作收藏","学习资源","休闲浏览"}
@@ -1197,7 +1197,7 @@ namespace MelmeNo {
    var previous=related.FirstOrDefault(e=>e.IsReference && File.Exists(LaunchPath(e)))
     ?? related.FirstOrDefault(e=>e.IsDesktopArchive && !Supports(LaunchPath(e)));
    var archived=new ShortcutEntry(Guid.NewGuid(),previous==null?item.Name:previous.Name,source,
-    folder?"@desktop-folder":"@desktop-file",category,item.Name);
+    folder?ShortcutEntry.DesktopFolderMarker:ShortcutEntry.DesktopFileMarker,category,item.Name);
    string directory=EntryDirectory(archived);
    var parent=new DirectoryInfo(Path.GetDirectoryName(directory));
    // Checked only for the redirected hidden folder, not for the store's own folders.
