@@ -1525,20 +1525,20 @@ namespace MelmeNo
                     image.Source = content.Image;
                     // The same image fills both the fitted view and the scrollable double-size
                     // view.
-                    Find<System.Windows.Controls.Image>("PreviewBigger").Source = (System.Windows.Media.ImageSource)content.Image;
+                    Find<System.Windows.Controls.Image>("PreviewBigger").Source = content.Image;
                     ShowPart("PreviewZoom", true);
                     SetPreviewZoom();
                     return;
                 }
 
-                ImageSource item = await Task.Run(() => launcher.IconFor(entry));
+                ImageSource icon = await Task.Run(() => launcher.IconFor(entry));
 
                 if (version != previewVersion)
                     return;
 
                 // Without text or image the entry's icon is shown no larger than 96.
                 image.MaxWidth = image.MaxHeight = 96;
-                image.Source = item;
+                image.Source = icon;
             }
             catch
             {
@@ -1584,7 +1584,7 @@ namespace MelmeNo
         private void ShowTileMenu(Button tile, System.Windows.Point location)
         {
             var item = (Tile)tile.DataContext;
-            if (!item.Selected) { foreach (Tile tile2 in CurrentTiles()) tile2.Selected = tile2 == item; UpdateSelectionHint(); }
+            if (!item.Selected) { foreach (Tile other in CurrentTiles()) other.Selected = other == item; UpdateSelectionHint(); }
             tile.Focus();
             var entries = SelectedEntries();
             if (entries.Length > 1)

@@ -2009,19 +2009,19 @@ internal sealed class Launcher : IDisposable
     private static ImageSource FileTypeIcon(string extension)
     {
         // The queried value is handled as an icon reference; the buffer holds 2048 characters.
-        StringBuilder progId = new(2048);
-        uint size = (uint)progId.Capacity;
+        StringBuilder defaultIcon = new(2048);
+        uint size = (uint)defaultIcon.Capacity;
         if (extension.Length != 0 && AssocQueryString(0, 15, extension, null,
-            progId, ref size) == 0)
+            defaultIcon, ref size) == 0)
         {
-            string reference = progId.ToString();
+            string reference = defaultIcon.ToString();
             // A reference starting with "@{" is resolved through SHLoadIndirectString; a failure
             // leaves an empty reference.
             if (reference.StartsWith("@{", StringComparison.Ordinal))
             {
-                progId.Clear();
-                reference = SHLoadIndirectString(reference, progId,
-                    (uint)progId.Capacity, IntPtr.Zero) == 0 ? progId.ToString() : "";
+                defaultIcon.Clear();
+                reference = SHLoadIndirectString(reference, defaultIcon,
+                    (uint)defaultIcon.Capacity, IntPtr.Zero) == 0 ? defaultIcon.ToString() : "";
             }
             // E.g. "\"C:\Icons\doc.ico\",0" loses ",0" and then its quotes, leaving
             // C:\Icons\doc.ico; other index suffixes stay and the value counts as a resource.
